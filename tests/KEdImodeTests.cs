@@ -247,6 +247,7 @@ namespace KEdImodeBD.Tests
             string error;
             Assert.Equal(0, kedimode.ProgramLogin(new object[] { "ana", "clave" }, out dataOut, out error));
             Assert.NotEmpty(error);
+            kedimode.Dispose();
         }
 
         [Fact]
