@@ -170,7 +170,7 @@ namespace KEdImodeServer
         static void Main(string[] args)
         {
             ServiceHost host = Start(int.Parse(args[0]));
-            Console.WriteLine("KEdImodeServer listening on net.tcp://localhost:" + args[0] + "/" + typeof(IKEdImodeWCF).Name);
+            Console.WriteLine("KEdImodeServer listening on " + host.Description.Endpoints[0].Address);
             Console.ReadLine();
             host.Close();
         }
