@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -14,6 +15,13 @@ namespace KEdImodeBD.Tests
     public class StandInServer : IDisposable
     {
         public readonly int Port;
+
+        /// <summary>
+        /// Every client the tests made, so that no session ends (by Dispose or by the collector)
+        /// before the stand-in closes: Mono's listener can drop a client that connects while
+        /// a session ends.
+        /// </summary>
+        public readonly List<KEdImode> Clients = new List<KEdImode>();
         private ServiceHost host;
 
         public StandInServer()
@@ -56,6 +64,7 @@ namespace KEdImodeBD.Tests
         {
             KEdImode kedimode = new KEdImode();
             kedimode.Set_Appserver("localhost", this.server.Port.ToString());
+            this.server.Clients.Add(kedimode);
             return kedimode;
         }
 
@@ -207,6 +216,8 @@ namespace KEdImodeBD.Tests
             KEdImode kedimode = this.LoggedIn("ana");
             kedimode.Dispose();
             Assert.Throws<COMException>(() => kedimode.BuscarFechaServidor());
+            // The stand-in ends the session before the next test connects (see Clients).
+            System.Threading.Thread.Sleep(500);
         }
 
         [Fact]

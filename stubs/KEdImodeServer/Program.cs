@@ -6,6 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Description;
 using KactusDiscovery;
 using KEdImodeBD.ServiceReference;
 
@@ -160,8 +162,16 @@ namespace KEdImodeServer
     {
         public static ServiceHost Start(int port)
         {
+            // Mono's net.tcp listener can miss a client that connects just as it starts to wait for
+            // one, and takes it only when that wait ends. The wait lasts the binding's ReceiveTimeout
+            // once the transaction flow element (no transactions here) is left out, so a short one
+            // keeps such a client waiting seconds, not minutes; sessions keep their own timeout.
+            CustomBinding binding = new CustomBinding(new NetTcpBinding(SecurityMode.None)) { ReceiveTimeout = TimeSpan.FromSeconds(5) };
+            binding.Elements.Remove<TransactionFlowBindingElement>();
             ServiceHost host = new ServiceHost(typeof(KEdImodeService));
-            KnownTypesBehavior.AddTo(host.AddServiceEndpoint(typeof(IKEdImodeWCF), new NetTcpBinding(SecurityMode.None),
+            // Mono serves 10 sessions at a time by default; the next client waits for one to end.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 100, MaxConcurrentCalls = 100 });
+            KnownTypesBehavior.AddTo(host.AddServiceEndpoint(typeof(IKEdImodeWCF), binding,
                 "net.tcp://localhost:" + port + "/" + typeof(IKEdImodeWCF).Name));
             host.Open();
             return host;
