@@ -73,6 +73,10 @@ namespace KEdImodeBD
             g_valueA = valueA;
             g_valueB = valueB;
 
+            if (this.com != null)
+            {
+                ((IClientChannel)this.com).Abort();
+            }
             ServiceWrapper<IKEdImodeWCF> objEdiWCF = new ServiceWrapper<IKEdImodeWCF>(valueA, valueB);
             this.com = objEdiWCF.Channel;
         }
@@ -80,8 +84,9 @@ namespace KEdImodeBD
         #region IAppServer Members
 
         /// <summary>
-        /// Forwards the update delta to the service. Communication failures and timeouts both
-        /// reconnect and resubmit the delta once.
+        /// Forwards the update delta to the service. A communication failure reconnects and
+        /// resubmits the delta once; a timeout, after which the server may have applied the delta,
+        /// is raised as a COMException.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -110,15 +115,9 @@ namespace KEdImodeBD
                 }
                 return ret;
             }
-            catch (TimeoutException)
+            catch (TimeoutException te)
             {
-                InicializaServer();
-                Object ret = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (ret == null)
-                {
-                    return System.DBNull.Value;
-                }
-                return ret;
+                throw new System.Runtime.InteropServices.COMException(te.GetType().FullName + this.Message);
             }
             catch (Exception e)
             {
@@ -541,7 +540,8 @@ namespace KEdImodeBD
 
         /// <summary>
         /// This is the only call outside the IAppServer members that reconnects and retries the
-        /// statement once after a communication failure or timeout.
+        /// statement once after a communication failure. A timeout, after which the server may
+        /// have run the statement, is raised as a COMException.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -568,13 +568,9 @@ namespace KEdImodeBD
                 pDataOUT = pArrDataOut;
                 return iReturn;
             }
-            catch (TimeoutException)
+            catch (TimeoutException te)
             {
-                InicializaServer();
-                pArrDataIN = (object[])pDataIN;
-                iReturn = com.EjecutarSQL(pArrDataIN, out pArrDataOut, out pStError);
-                pDataOUT = pArrDataOut;
-                return iReturn;
+                throw new System.Runtime.InteropServices.COMException(te.GetType().FullName + "  " + this.Message);
             }
             catch (Exception e)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using Xunit;
@@ -75,6 +76,25 @@ namespace KEdImodeBD.Tests
             string error;
             Assert.Equal(0, kedimode.ProgramLogin(new object[] { user, "clave" }, out dataOut, out error));
             return kedimode;
+        }
+
+        /// <summary>
+        /// Runs the call on a server that takes longer than the client waits: the server carries
+        /// the call out after the client has timed out.
+        /// </summary>
+        private static COMException TimedOut(KEdImode kedimode, Action call)
+        {
+            IContextChannel channel = (IContextChannel)typeof(KEdImode).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kedimode);
+            channel.OperationTimeout = TimeSpan.FromSeconds(1);
+            KEdImodeServer.KEdImodeService.Delay = TimeSpan.FromSeconds(2);
+            try
+            {
+                return Assert.Throws<COMException>(call);
+            }
+            finally
+            {
+                KEdImodeServer.KEdImodeService.Delay = TimeSpan.Zero;
+            }
         }
 
         [Fact]
@@ -154,6 +174,10 @@ namespace KEdImodeBD.Tests
             Assert.Equal(0, this.LoggedIn("ana").EjecutarSQL(new object[] { "SELECT * FROM t WHERE id = ?", 42 }, out dataOut, out error));
             Assert.Equal(new object[] { "ana", "", "SELECT * FROM t WHERE id = ?", 42 }, (object[])dataOut);
             Assert.Equal("", error);
+
+            // A statement that timed out is not run a second time.
+            KEdImode kedimode = this.LoggedIn("ana");
+            Assert.EndsWith("por favor ingrese nuevamente", TimedOut(kedimode, () => kedimode.EjecutarSQL(new object[] { "INSERT INTO t VALUES (1)" }, out dataOut, out error)).Message);
         }
 
         [Fact]
@@ -169,6 +193,9 @@ namespace KEdImodeBD.Tests
             object records = kedimode.AS_GetRecords("clientes", -1, out recsOut, 0, "SELECT", ref parameters, ref ownerData);
             Assert.Equal(new object[] { "ana", "luis" }, (object[])records);
             Assert.Equal(2, recsOut);
+
+            // A delta that timed out is not applied a second time.
+            Assert.EndsWith("por favor ingrese nuevamente", TimedOut(kedimode, () => kedimode.AS_ApplyUpdates("clientes", new object[] { "eva" }, -1, out errorCount, ref ownerData)).Message);
         }
 
         [Fact]

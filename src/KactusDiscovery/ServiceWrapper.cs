@@ -62,9 +62,10 @@ namespace KactusDiscovery
     /// <summary>
     /// Stands for the channel of T. Mono's net.tcp channel connects as soon as it is created, where
     /// the .NET Framework connects at the first call, and lets a broken connection out as
-    /// IOException or SocketException, where the .NET Framework raises CommunicationException.
-    /// This proxy creates the channel at the first call and raises the latter, so that the
-    /// callers see what they expect.
+    /// IOException or SocketException, or as a TimeoutException before the operation's time is up
+    /// (a connection that the server closed), where the .NET Framework raises
+    /// CommunicationException. This proxy creates the channel at the first call and raises the
+    /// latter, so that the callers see what they expect.
     /// </summary>
     class ChannelProxy<T> : RealProxy, IRemotingTypeInfo
     {
@@ -87,6 +88,7 @@ namespace KactusDiscovery
         {
             IMethodCallMessage call = (IMethodCallMessage)msg;
             object[] args = call.Args;
+            DateTime start = DateTime.UtcNow;
             try
             {
                 if (this.channel == null && call.MethodBase.DeclaringType != typeof(T))
@@ -105,7 +107,8 @@ namespace KactusDiscovery
             catch (Exception e)
             {
                 Exception error = e is TargetInvocationException ? e.InnerException : e;
-                if (error is IOException || error is SocketException)
+                if (error is IOException || error is SocketException
+                    || (error is TimeoutException && DateTime.UtcNow - start < ((IContextChannel)this.channel).OperationTimeout))
                 {
                     error = new CommunicationException(error.Message, error);
                 }

@@ -21,8 +21,14 @@ namespace KEdImodeServer
         private Dictionary<string, object> records = new Dictionary<string, object>();
         private Dictionary<string, object> parameters = new Dictionary<string, object>();
 
+        /// <summary>
+        /// How long each call after the login takes: the tests set it to stand for a slow server.
+        /// </summary>
+        public static TimeSpan Delay = TimeSpan.Zero;
+
         private void RequireLogin()
         {
+            System.Threading.Thread.Sleep(Delay);
             if (this.user == null)
             {
                 throw new FaultException("La sesion no ha iniciado con ProgramLogin");
