@@ -108,7 +108,7 @@ namespace KactusDiscovery
             {
                 Exception error = e is TargetInvocationException ? e.InnerException : e;
                 if (error is IOException || error is SocketException
-                    || (error is TimeoutException && DateTime.UtcNow - start < ((IContextChannel)this.channel).OperationTimeout))
+                    || (error is TimeoutException && this.channel != null && DateTime.UtcNow - start < ((IContextChannel)this.channel).OperationTimeout))
                 {
                     error = new CommunicationException(error.Message, error);
                 }
