@@ -14,7 +14,7 @@ namespace KEdImodeBD
     [Guid("C52546E3-94DC-4FC7-A203-D31390D1A32E"), ComVisible(true)]
     public interface IKEdImode
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
         DateTime BuscarFechaServidor();
@@ -41,8 +41,8 @@ namespace KEdImodeBD
         private object g_data_in;
         private object g_data_out;
         private string g_Txterror;
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KEdImode()
         {
@@ -57,7 +57,7 @@ namespace KEdImodeBD
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_host, this.g_port);
             if (this.ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new System.Runtime.InteropServices.COMException(g_Txterror);
@@ -68,16 +68,16 @@ namespace KEdImodeBD
         /// Stores the connection values so InicializaServer can rebuild the channel later. This
         /// must be called before any service call, because com is null until then.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
 
             if (this.com != null)
             {
                 ((IClientChannel)this.com).Abort();
             }
-            ServiceWrapper<IKEdImodeWCF> objEdiWCF = new ServiceWrapper<IKEdImodeWCF>(valueA, valueB);
+            ServiceWrapper<IKEdImodeWCF> objEdiWCF = new ServiceWrapper<IKEdImodeWCF>(host, port);
             this.com = objEdiWCF.Channel;
         }
 

@@ -13,16 +13,16 @@ using System.ServiceModel.Description;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds a client channel for the contract T on net.tcp://{valueA}:{valueB}/{name of T}, where
-    /// valueA is the application server's host name and valueB its TCP port. The binding carries
-    /// the session that the contract requires.
+    /// Builds a client channel for the contract T on net.tcp://{host}:{port}/{name of T}, the
+    /// application server's host name and TCP port. The binding carries the session that the
+    /// contract requires.
     /// </summary>
     public class ServiceWrapper<T>
     {
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string host, string port)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name));
+                new EndpointAddress("net.tcp://" + host + ":" + port + "/" + typeof(T).Name));
             KnownTypesBehavior.AddTo(factory.Endpoint);
             this.Channel = (T)new ChannelProxy<T>(factory).GetTransparentProxy();
         }
