@@ -139,7 +139,7 @@ namespace KEdImodeBD
                 Params = "";
 
             object[] Parameter;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 Parameter = (object[])Params;
             else
             {
@@ -490,8 +490,7 @@ namespace KEdImodeBD
                 object[] pArrDataIN;
 
                 pArrDataIN = (object[])pDataIN;
-                int iReturn = com.GenerarRMT(pArrDataIN);
-                return iReturn;
+                return com.GenerarRMT(pArrDataIN);
             }
             catch (FaultException exAS)
             {
